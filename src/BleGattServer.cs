@@ -242,13 +242,15 @@ namespace BleGattServer
                             writer.WriteBytes(sendDatas);
                             request.RespondWithValue(writer.DetachBuffer());
                         }
-                        // The deferral is completed only on success; an exception skips it and is
-                        // swallowed.
-                        deferral.Complete();
                     }
                     catch
                     {
 
+                    }
+                    finally
+                    {
+                        // The deferral is completed even on failure, so the phone's read ends.
+                        deferral.Complete();
                     }
                 };
 

@@ -130,5 +130,15 @@ namespace BleGattServer.Tests
 
             Assert.Equal(new byte[] { 0x01, 0x6E, 0x6F, 0x77 }, phone.Read());
         }
+
+        [Fact]
+        public async Task AReadWhoseNoticeThrowsEndsWithNoAnswer()
+        {
+            var phone = await this.StartAndConnect();
+            this._utils.SetSendData(new byte[] { 0x01 });
+            this._utils.OnSendDataEvent += (deferral) => throw new InvalidOperationException("app failed");
+
+            Assert.Null(phone.Read());
+        }
     }
 }
