@@ -35,7 +35,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     [Flags]
     public enum GattCharacteristicProperties : uint
     {
-        None = 0,
         Read = 2,
         WriteWithoutResponse = 4,
         Write = 8,
