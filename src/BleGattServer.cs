@@ -52,8 +52,8 @@ namespace BleGattServer
             // Create and bind a GattServiceProvider pointing to the UUID of this service
             //
             var result = await GattServiceProvider.CreateAsync(this._serviceId);
-            // Only RadioNotAvailable throws. Any other error leaves the provider null, so the
-            // handler hookup below throws and that error is swallowed.
+            // RadioNotAvailable throws "BLE not enabled"; any other error throws with its name, so
+            // no caller goes on without a provider.
             if (result.Error != BluetoothError.Success)
             {
                 switch (result.Error)
@@ -62,6 +62,8 @@ namespace BleGattServer
                     // the exception here and ask the user to turn Bluetooth on
                     case BluetoothError.RadioNotAvailable:
                         throw new Exception("BLE not enabled");
+                    default:
+                        throw new Exception("BLE GATT server not created: " + result.Error);
                 }
             }
             else

@@ -9,6 +9,11 @@ namespace Stubs
     {
         public static bool IsOn { get; private set; } = true;
 
+        /// <summary>
+        /// A radio that cannot act as a peripheral gets no GATT service provider.
+        /// </summary>
+        public static bool IsPeripheralRoleSupported { get; set; } = true;
+
         public static void TurnOn()
         {
             IsOn = true;

@@ -15,6 +15,7 @@ namespace Windows.Devices.Bluetooth
     {
         Success,
         RadioNotAvailable,
+        NotSupported,
     }
 }
 
@@ -105,6 +106,10 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
             if (!Radio.IsOn)
             {
                 return Task.FromResult(new GattServiceProviderResult(BluetoothError.RadioNotAvailable, null));
+            }
+            if (!Radio.IsPeripheralRoleSupported)
+            {
+                return Task.FromResult(new GattServiceProviderResult(BluetoothError.NotSupported, null));
             }
             var provider = new GattServiceProvider(serviceUuid);
             Providers.Add(provider);

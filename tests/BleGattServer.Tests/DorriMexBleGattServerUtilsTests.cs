@@ -29,6 +29,7 @@ namespace BleGattServer.Tests
         {
             this._utils.StopGattServer();
             Radio.TurnOn();
+            Radio.IsPeripheralRoleSupported = true;
         }
 
         private async Task<Phone> StartAndConnect()
@@ -70,13 +71,17 @@ namespace BleGattServer.Tests
         }
 
         [Fact]
-        public async Task StartWithTheRadioOffThrowsBleNotEnabled()
+        public async Task StartThrowsWhenNoServiceProviderIsCreated()
         {
             Radio.TurnOff();
 
             var error = await Assert.ThrowsAsync<Exception>(() => this._utils.StartGattServer());
 
             Assert.Equal("BLE not enabled", error.Message);
+            Radio.TurnOn();
+            Radio.IsPeripheralRoleSupported = false;
+            error = await Assert.ThrowsAsync<Exception>(() => this._utils.StartGattServer());
+            Assert.Equal("BLE GATT server not created: NotSupported", error.Message);
             Assert.Empty(this._events);
         }
 
