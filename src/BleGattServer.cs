@@ -218,12 +218,13 @@ namespace BleGattServer
 
                         var request = await args.GetRequestAsync();
                         //send text to client
-                        if (!String.IsNullOrEmpty(this.BlePendingText))
+                        string pendingText = this.BlePendingText;
+                        if (!String.IsNullOrEmpty(pendingText))
                         {
                             // Text reply layout: one command byte, then the text in the system
                             // default code page. For example, "hi" after command 0x20 is sent as
                             // 21 68 69.
-                            byte[] pendingDatas = Encoding.Default.GetBytes(this.BlePendingText);
+                            byte[] pendingDatas = Encoding.Default.GetBytes(pendingText);
                             byte[] sendDatas = new byte[pendingDatas.Length + 1];
                             sendDatas[0] = (byte)(this.BleCommand + 1);
                             System.Buffer.BlockCopy(pendingDatas, 0, sendDatas, 1, pendingDatas.Length);
@@ -231,8 +232,8 @@ namespace BleGattServer
                             writer.WriteBytes(sendDatas);
                             request.RespondWithValue(writer.DetachBuffer());
                             // Clearing the text makes it a one-shot reply, while pending data is
-                            // resent on every read.
-                            this.BlePendingText = "";
+                            // resent on every read. Text set meanwhile stays for the next read.
+                            System.Threading.Interlocked.CompareExchange(ref this._blePendingText, "", pendingText);
                         }
                         //send data to client
                         else if (this.BlePendingData != null)
@@ -310,7 +311,8 @@ namespace BleGattServer
         #endregion
         public byte BleCommand { get; set; }
         public byte[] BlePendingData { get; set; }
-        public string BlePendingText { get; set; }
+        private string _blePendingText;
+        public string BlePendingText { get { return this._blePendingText; } set { this._blePendingText = value; } }
 
         /// <summary>
         /// A null array gives an empty string.
