@@ -1,14 +1,10 @@
 using System;
-using System.Linq;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
-using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Foundation;
 using Windows.Storage.Streams;
-using BleGattServer;
 
 namespace BleGattServer
 {

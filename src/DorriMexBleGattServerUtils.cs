@@ -1,4 +1,3 @@
-using BleGattServer;
 using System;
 using System.Threading.Tasks;
 

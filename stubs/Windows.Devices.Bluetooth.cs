@@ -19,10 +19,6 @@ namespace Windows.Devices.Bluetooth
     }
 }
 
-namespace Windows.Devices.Bluetooth.Advertisement
-{
-}
-
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
     public enum GattServiceProviderAdvertisementStatus
