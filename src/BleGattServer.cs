@@ -27,7 +27,7 @@ namespace BleGattServer
         public event EventHandler OnAbortedEvent;
 
         public delegate void RecvDataHandlerEvent(string recvDatas, uint length);
-        public delegate void SendDadaHandlerEvent(Object myObject);
+        public delegate void SendDadaHandlerEvent(Object deferral);
 
         /// <summary>
         /// BLE GATT Server constructor

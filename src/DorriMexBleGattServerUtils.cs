@@ -13,7 +13,7 @@ namespace BleGattServer
         private IGattServer _gattServer;
         public delegate void RecvDataEvent(string recvDatas, uint length);
         public event RecvDataEvent OnRecvDataEvent;
-        public delegate void SendDadaEvent(Object myObject);
+        public delegate void SendDadaEvent(Object deferral);
         public event SendDadaEvent OnSendDataEvent;
         public event EventHandler OnStartServerEvent;
         public event EventHandler OnStopServerEvent;
@@ -54,20 +54,20 @@ namespace BleGattServer
 
             // Re-raises the received hex string and its byte count unchanged, for example "0A1B"
             // with length 2.
-            _gattServer.OnRecvDataHandlerEvent += new BleGattServer.RecvDataHandlerEvent((sender, args) =>
+            _gattServer.OnRecvDataHandlerEvent += new BleGattServer.RecvDataHandlerEvent((recvDatas, length) =>
             {
                 if (OnRecvDataEvent != null)
                 {
-                    OnRecvDataEvent(sender, args);
+                    OnRecvDataEvent(recvDatas, length);
                 }
             });
 
             // The argument passed through is the read request's deferral object, not a data value.
-            _gattServer.OnSendDataHandlerEvent += new BleGattServer.SendDadaHandlerEvent((sender) =>
+            _gattServer.OnSendDataHandlerEvent += new BleGattServer.SendDadaHandlerEvent((deferral) =>
             {
                 if (OnSendDataEvent != null)
                 {
-                    OnSendDataEvent(sender);
+                    OnSendDataEvent(deferral);
                 }
             });
         }
